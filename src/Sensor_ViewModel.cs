@@ -38,6 +38,7 @@ namespace NCS_M_Parametrization.ViewModel
             closeCommand = new RelayCommand(CloseSensor);
             default_rangeCommand = new RelayCommand(GetDefaultRangeValues);
             getStatusCommand = new RelayCommand(GetStatus);
+            measureM2Command = new RelayCommand(MeasureMTwoSensor);
             aTimer = new System.Timers.Timer();
             aTimer.Elapsed += new ElapsedEventHandler(OnTimedEvent);
         }

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace NCS_M_Parametrization
+{
+    public partial class App : Application
+    {
+    }
+}
