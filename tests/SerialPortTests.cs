@@ -18,14 +18,15 @@ namespace NCS_M_Parametrization.Tests
         readonly string folder = Directory.CreateTempSubdirectory().FullName;
         readonly Process socat;
         public string Port => Path.Combine(folder, "A");
+        string SensorEnd => Path.Combine(folder, "B");
         public SerialPort Sensor { get; }
 
         public PtyPair()
         {
-            socat = Process.Start("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={Path.Combine(folder, "B")}");
-            for (int i = 0; i < 50 && !(File.Exists(Port) && File.Exists(Path.Combine(folder, "B"))); i++)
+            socat = Process.Start("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={SensorEnd}");
+            for (int i = 0; i < 50 && !(File.Exists(Port) && File.Exists(SensorEnd)); i++)
                 Thread.Sleep(100);
-            Sensor = new SerialPort(Path.Combine(folder, "B")) { ReadTimeout = 2000 };
+            Sensor = new SerialPort(SensorEnd) { ReadTimeout = 2000 };
             Sensor.Open();
         }
 
