@@ -1587,10 +1587,15 @@ namespace NCS_M_Parametrization.ViewModel
             try
             {
                 byte[] statmsg = { 0xFF, 0xA5, 0X00, 0X60, 0, 0, 0, 0, 0xFB, 0xFD };
-                verbindungsport_sensor.write(statmsg, 0, 10);
                 byte[] statrecieve = new byte[10];
-                Thread.Sleep(300);
-                verbindungsport_sensor.read(statrecieve, 0, 10);
+                // The Status button and the timer thread share one port, and a slow poll can
+                // overlap the next tick: one exchange at a time.
+                lock (verbindungsport_sensor)
+                {
+                    verbindungsport_sensor.write(statmsg, 0, 10);
+                    Thread.Sleep(300);
+                    verbindungsport_sensor.read(statrecieve, 0, 10);
+                }
                 // Unlike ConnectSensor, all four header bytes are checked. A mismatch leaves the
                 // last shown values in place.
                 if (statrecieve[0] == 0xFF & statrecieve[1] == 0x5A & statrecieve[2] == 0x01 & statrecieve[3] == 0x71)
@@ -1691,10 +1696,14 @@ namespace NCS_M_Parametrization.ViewModel
                 Aux_0_label_Visibility = Visibility.Visible;
                 Aux_100_label_Visibility = Visibility.Visible;
                 byte[] statmsg = { 0xFF, 0xA5, 0X00, 0X60, 0, 0, 0, 0, 0xFB, 0xFD };
-                verbindungsport_sensor.write(statmsg, 0, 10);
                 byte[] statrecieve = new byte[10];
-                Thread.Sleep(200);
-                verbindungsport_sensor.read(statrecieve, 0, 10);
+                // The status poll may be running: the same lock as in GetStatus.
+                lock (verbindungsport_sensor)
+                {
+                    verbindungsport_sensor.write(statmsg, 0, 10);
+                    Thread.Sleep(200);
+                    verbindungsport_sensor.read(statrecieve, 0, 10);
+                }
 
                 if (statrecieve[0] == 0xFF & statrecieve[1] == 0x5A & statrecieve[2] == 0x01 & statrecieve[3] == 0x71)
                 {
@@ -1718,7 +1727,7 @@ namespace NCS_M_Parametrization.ViewModel
                     }
                 }
 
-                if (M2Value != "" & M1Value != "")
+                if (!string.IsNullOrEmpty(M2Value) & !string.IsNullOrEmpty(M1Value))
                     CompareRangeValues(sens_obj);
             }
             catch
