@@ -1170,16 +1170,16 @@ namespace NCS_M_Parametrization.ViewModel
                         SliderSWPValue = 100 - Convert.ToDecimal(parametersrec[5]) * 100 / 250;
                         txtswp = SliderSWPValue;
 
-                        decimal swp_max_temp;
+                        decimal hyst_max_temp;
                         // Hysteresis may not reach past either end of the allowed switching range.
                         // With SWP_MIN 20 and a switching point of 50, the limit is min(30, 50) =
                         // 30. SWP_MIN must already be set, which is why ConnectSensor reads the
                         // serial number before calling this.
-                        swp_max_temp = Math.Round(Math.Min((SliderSWPValue - SWP_MIN), (100 - SliderSWPValue)),1);
-                        if (swp_max_temp > 1)
+                        hyst_max_temp = Math.Round(Math.Min((SliderSWPValue - SWP_MIN), (100 - SliderSWPValue)),1);
+                        if (hyst_max_temp > 1)
                         {
-                            HYST_MAX = swp_max_temp;
-                            Hyst_high_label = Convert.ToString(swp_max_temp) + "%";
+                            HYST_MAX = hyst_max_temp;
+                            Hyst_high_label = Convert.ToString(hyst_max_temp) + "%";
                         }
                         else
                         {
